@@ -207,7 +207,7 @@ namespace ValreNex.OpcImport.DA
 
 			if (success)
 			{
-				XLSite.WriteSystemLogInfo(message, SystemLogPriority.Information, null, siteName, true);
+				XLSite.WriteSystemLogInfo(message, SystemLogPriority.Info, null, siteName, true);
 				
 				// In case last connect/discennect failed that time report it again, otherwise we wont see anything!
 				InterlockedRemove(mSitesFailedConnectionReported, siteName);

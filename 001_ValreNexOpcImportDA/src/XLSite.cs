@@ -542,7 +542,7 @@ namespace ValreNex.OpcImport.DA
 			{
 				Trace.AutoFlush = true ;
 				Trace.WriteLine (message) ;
-				WriteSystemLogInfo (message, SystemLogPriority.cError, null, targetName, isConnectionCategory, exception) ;
+				WriteSystemLogInfo (message, SystemLogPriority.Error, null, targetName, isConnectionCategory, exception) ;
 			}
 		}
 
