@@ -103,6 +103,7 @@ namespace ValreNex.OpcImport.DA
 
 			InitOpcTagIdexes() ;
 			mTreeIndexes = this.PickUnmappedStatements (mStatements) ;
+			mTreeStatements = null ;
 		}
 
 
@@ -117,6 +118,7 @@ namespace ValreNex.OpcImport.DA
 			{
 				InitOpcTagIdexes() ;
 				mTreeIndexes = this.PickUnmappedStatements (mStatements) ;
+				mTreeStatements = null ;
 			}
 			return delta ;
 			
@@ -338,7 +340,7 @@ namespace ValreNex.OpcImport.DA
 		private string mTagsPrefix;
 
 		/// <summary>
-		/// Built once on first read and cached after that.
+		/// Built on first read after the tree indexes change and cached until they change again.
 		/// </summary>
 		internal Statement[] TreeStatements
 		{

@@ -113,7 +113,7 @@ namespace ValreNex.OpcImport.DA
 				try
 				{
 					// The remote server may not exist anymore.
-					mOpcClient.TerminateSession() ;
+					mOpcClient?.TerminateSession() ;
 				}
 				finally
 				{
@@ -170,8 +170,8 @@ namespace ValreNex.OpcImport.DA
 
 		/// <summary>
 		/// Parsing runs outside the lock. When disconnected, the program is stored suspended and
-		/// subscribed on its first Execute. When connected, it is stored only after the
-		/// subscription succeeds.
+		/// subscribed on its first Execute. When connected, it is stored unless its subscription
+		/// fails; a program with no mapped tag needs none.
 		/// </summary>
 		public ProgramResultCode CreateProgram (byte[] programData, int programID, string deviceName, ProgramPriority priority, int updateRateMS)
 		{
@@ -198,11 +198,11 @@ namespace ValreNex.OpcImport.DA
 						resultCode = mOpcClient.Subscribe(programID, tags, program.TagsPrefix, updateRateMS, out ItemResult[] addItemsResults);
 
 						program.SetAddItemsResults(tags, addItemsResults);
-						if (resultCode == ProgramResultCode.Succeeded)
-						{
-							mProgramDeviceMap[programID] = deviceName ;
-							mPrograms[programID] = program;
-						}
+					}
+					if (resultCode == ProgramResultCode.Succeeded)
+					{
+						mProgramDeviceMap[programID] = deviceName ;
+						mPrograms[programID] = program;
 					}
 			
 				}

@@ -227,13 +227,18 @@ namespace ValreNex.OpcImport.DA.Config
 		/// <param name="index">The index of the point in the array.</param>
 		private static void UpdateDiff(ref Hashtable diff, string tag, int index)
 		{
+			// A null tag is no tag to add or remove, so it is left out.
+			if (tag == null)
+			{
+				return;
+			}
+
 			if (diff == null)
 			{
 				// It is extremely rare to make more than 1 entry in diff Hastable.
 				diff = new Hashtable(1);
 			}
 
-			// A Hashtable key cannot be null, so a null tag here throws.
 			if (!diff.ContainsKey(tag))
 			{
 				// It is extremely rare to make more than 1 entry in diff ArrayList.
