@@ -51,7 +51,7 @@ namespace ValreNex.OpcImport.DA.Tests
 			Nom(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "nom.sql")) + cRows);
 
 			File.WriteAllText(Path.Combine(sSystemDir, "plant.xml"), MapXml("<H ION=\"1\" OPC=\"kW\"/><H ION=\"0x10\" OPC=\"Bad\"/><H ION=\"3\" OPC=\"Unsure\"/><H ION=\"4\" OPC=\"Missing\"/>"));
-			File.WriteAllText(Path.Combine(sSystemDir, "plant.tree"), "100 230.5\n101 on\n");
+			File.WriteAllText(Path.Combine(sSystemDir, "plant.tree"), "100 230.5\n101 closed\n");
 			File.WriteAllText(Path.Combine(sServersDir, "Plant.txt"), cItems);
 			File.WriteAllText(Path.Combine(sServersDir, "Gone.txt"), cItems);
 		}

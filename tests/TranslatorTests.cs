@@ -24,6 +24,13 @@ namespace ValreNex.OpcImport.DA.Tests
 			return mTranslator.CreateProgram(program.Length, program, programID, deviceName, ProgramPriority.Normal, 1000);
 		}
 
+		private ProgramResultCode Run(int programID)
+		{
+			int length;
+			byte[] results;
+			return mTranslator.ExecuteProgram(programID, out length, out results);
+		}
+
 		private ArrayList Execute(int programID)
 		{
 			int length;
@@ -72,9 +79,7 @@ namespace ValreNex.OpcImport.DA.Tests
 			Assert.Equal(ConnectionResultCode.Success, mTranslator.Disconnect("PlantSite"));
 			mTranslator.IsConnected("PlantSite", out connected);
 			Assert.False(connected);
-			int length;
-			byte[] results;
-			Assert.Equal(ProgramResultCode.InitializationNotComplete, mTranslator.ExecuteProgram(3, out length, out results));
+			Assert.Equal(ProgramResultCode.InitializationNotComplete, Run(3));
 			Assert.Equal(ConnectionResultCode.Success, mTranslator.Connect("PlantSite"));
 			Assert.Equal(12.5, Execute(3)[0]);
 		}
@@ -86,9 +91,7 @@ namespace ValreNex.OpcImport.DA.Tests
 			Create(4, "Meter1", 1, 21);
 			mTranslator.Disconnect("PlantSite");
 			Assert.Equal(ConnectionResultCode.Success, mTranslator.DisposeSite("PlantSite"));
-			int length;
-			byte[] results;
-			Assert.Equal(ProgramResultCode.InvalidProgramID, mTranslator.ExecuteProgram(4, out length, out results));
+			Assert.Equal(ProgramResultCode.InvalidProgramID, Run(4));
 			Assert.Equal(ConnectionResultCode.SiteNotFound, mTranslator.Disconnect("PlantSite"));
 		}
 
@@ -161,7 +164,7 @@ namespace ValreNex.OpcImport.DA.Tests
 			Assert.Equal(ProgramResultCode.Success, Create(11, "Meter1", 100, 21, 101, 21));
 			ArrayList results = Execute(11);
 			Assert.Equal(230.5, results[0]);
-			Assert.Equal("on", results[1]);
+			Assert.Equal("closed", results[1]);
 		}
 
 		[Fact]
@@ -170,20 +173,16 @@ namespace ValreNex.OpcImport.DA.Tests
 			string map = Path.Combine(Plant.sSystemDir, "moving.xml");
 			File.WriteAllText(map, Plant.MapXml("<H ION=\"1\" OPC=\"kW\"/>"));
 			mTranslator.Connect("PlantSite");
-			Create(12, "Mover1", 1, 21, 100, 21);
+			Create(12, "Mover1", 1, 21, 100, 21, 101, 21);
 			Assert.Equal(230.5, Execute(12)[1]);
 
 			File.WriteAllText(map, Plant.MapXml("<H ION=\"1\" OPC=\"kW\"/><H ION=\"100\" OPC=\"Text\"/>"));
 			Thread.Sleep(5100);
-			ArrayList results = Execute(12);
-			Assert.Equal(12.5, results[0]);
-			Assert.Equal("on", results[1]);
+			Assert.Equal(new object[] { 12.5, "on", "closed" }, Execute(12).ToArray());
 
 			File.WriteAllText(map, Plant.MapXml("<H ION=\"1\" OPC=\"kW\"/>"));
 			Thread.Sleep(5100);
-			results = Execute(12);
-			Assert.Equal(12.5, results[0]);
-			Assert.Equal(230.5, results[1]);
+			Assert.Equal(new object[] { 12.5, 230.5, "closed" }, Execute(12).ToArray());
 			bool connected;
 			mTranslator.IsConnected("PlantSite", out connected);
 			Assert.True(connected);
@@ -197,10 +196,8 @@ namespace ValreNex.OpcImport.DA.Tests
 			Create(13, "GoneMeter", 1, 21);
 			Execute(13);
 			File.Delete(items);
-			int length;
-			byte[] results;
-			Assert.Equal(ProgramResultCode.CommunicationError, mTranslator.ExecuteProgram(13, out length, out results));
-			Assert.Equal(ProgramResultCode.InitializationNotComplete, mTranslator.ExecuteProgram(13, out length, out results));
+			Assert.Equal(ProgramResultCode.CommunicationError, Run(13));
+			Assert.Equal(ProgramResultCode.InitializationNotComplete, Run(13));
 			File.WriteAllText(items, Plant.cItems);
 			Assert.Equal(ConnectionResultCode.Success, mTranslator.Connect("GoneSite"));
 			Assert.Equal(12.5, Execute(13)[0]);
@@ -212,9 +209,7 @@ namespace ValreNex.OpcImport.DA.Tests
 			mTranslator.Connect("PlantSite");
 			Create(14, "Meter1", 1, 21);
 			Assert.Equal(ProgramResultCode.Success, mTranslator.DestroyProgram(14));
-			int length;
-			byte[] results;
-			Assert.Equal(ProgramResultCode.InvalidProgramID, mTranslator.ExecuteProgram(14, out length, out results));
+			Assert.Equal(ProgramResultCode.InvalidProgramID, Run(14));
 		}
 
 		[Fact]
@@ -240,14 +235,14 @@ namespace ValreNex.OpcImport.DA.Tests
 			Assert.Equal(ConnectionResultCode.NotConnected, mTranslator.Disconnect("NoSuchSite"));
 			Assert.Equal(ConnectionResultCode.SiteNotFound, mTranslator.Disconnect("OtherSite"));
 
-			int length;
-			byte[] results;
-			Assert.Equal(ProgramResultCode.InvalidProgramID, mTranslator.ExecuteProgram(99, out length, out results));
+			Assert.Equal(ProgramResultCode.InvalidProgramID, Run(99));
 			Assert.Equal(ProgramResultCode.InvalidProgramID, mTranslator.DestroyProgram(99));
 
 			mTranslator.Connect("PlantSite");
 			Assert.Equal(ProgramResultCode.ErrorBadImplementation, Create(15, "NoSuchDevice", 1, 21));
 			byte[] notAProgram = new byte[] { 1, 2, 3 };
+			int length;
+			byte[] results;
 			Assert.Equal(ProgramResultCode.ErrorBadImplementation, mTranslator.CreateProgram(3, notAProgram, 16, "Meter1", ProgramPriority.Normal, 1000));
 			Assert.Equal(ProgramResultCode.ErrorBadImplementation, mTranslator.ExecuteOneShot(3, notAProgram, "Meter1", out length, out results));
 		}
