@@ -189,6 +189,25 @@ namespace ValreNex.OpcImport.DA.Tests
 		}
 
 		[Fact]
+		public void ADeviceTypeWithNoTreeFileAnswersUndefinedAndKeepsTheSiteConnected()
+		{
+			mTranslator.Connect("PlantSite");
+			Create(17, "BareMeter", 1, 21, 2, 21);
+			Create(18, "BareMeter", 1, 21);
+			Create(19, "Meter1", 1, 21);
+			Assert.Equal(ProgramResultCode.Undefined, Run(17));
+			bool connected;
+			mTranslator.IsConnected("PlantSite", out connected);
+			Assert.True(connected);
+			Assert.Equal(12.5, Execute(18)[0]);
+			Assert.Equal(12.5, Execute(19)[0]);
+			byte[] program = Plant.Program(1, 21, 2, 21);
+			int length;
+			byte[] results;
+			Assert.Equal(ProgramResultCode.Undefined, mTranslator.ExecuteOneShot(program.Length, program, "BareMeter", out length, out results));
+		}
+
+		[Fact]
 		public void AServerThatWentAwayGivesCommunicationErrorAndIsReadAgainAfterConnect()
 		{
 			string items = Path.Combine(Plant.sServersDir, "Gone.txt");

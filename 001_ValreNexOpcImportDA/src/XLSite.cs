@@ -59,18 +59,19 @@ namespace ValreNex.OpcImport.DA
 		private TreeInvoker GetTreeTranslator (string deviceName)
 		{
 			string treeFilename = Map.GetTreeFilename (deviceName) ;
-			TreeInvoker treeInvoker = (TreeInvoker)mTreeInvokers[treeFilename] ;
-			if (treeInvoker == null)
+			TreeInvoker treeInvoker = null ;
+			try
 			{
-				try
+				treeInvoker = (TreeInvoker)mTreeInvokers[treeFilename] ;
+				if (treeInvoker == null)
 				{
 					treeInvoker = new TreeInvoker (treeFilename) ;
 					mTreeInvokers[treeFilename] = treeInvoker ;
 				}
-				catch (System.Exception ex)
-				{
-					ReportError (sTreeLoadFailureMessage + ex.Message, deviceName, ex) ;
-				}
+			}
+			catch (System.Exception ex)
+			{
+				ReportError (sTreeLoadFailureMessage + ex.Message, deviceName, ex) ;
 			}
 
 			return treeInvoker ;
