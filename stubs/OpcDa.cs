@@ -1,6 +1,7 @@
 // Stand-in for the OPC .NET API's Data Access types (namespaces Opc.Da and OpcCom) and for an OPC DA
 // server: the server at opcda://localhost/NAME serves the items of the text file NAME.txt in the folder
 // OPC_SERVERS_DIR, a line per item: name, value (number or text) and optionally a qualityBits name.
+// Once the file is gone, reads and Disconnect throw.
 using System;
 using System.Collections;
 using System.IO;
@@ -274,11 +275,18 @@ namespace Opc.Da
 			mConnected = true;
 		}
 
+		/// <summary>
+		/// Throws once the server is gone (its item file removed), as a server that went away does.
+		/// </summary>
 		public void Disconnect()
 		{
 			if (!mConnected)
 			{
 				throw new NotConnectedException();
+			}
+			if (!File.Exists(ItemFilename))
+			{
+				throw new ResultIDException(new ResultID(unchecked((int)0x80004005)));
 			}
 			mConnected = false;
 		}

@@ -105,6 +105,11 @@ namespace ValreNex.OpcImport.DA.Tests
 			Assert.Equal(ConnectionResultCode.Success, mTranslator.Connect("LateSite"));
 			Assert.Equal(12.5, Execute(5)[0]);
 			Assert.Equal(ProgramResultCode.Success, Create(6, "LateMeter", 1, 21));
+
+			File.Delete(Path.Combine(Plant.sServersDir, "Late.txt"));
+			Assert.Equal(ProgramResultCode.AssertGeneralFailure, Create(20, "LateMeter", 1, 21));
+			File.WriteAllText(Path.Combine(Plant.sServersDir, "Late.txt"), Plant.cItems);
+			Assert.Equal(ProgramResultCode.Success, Create(20, "LateMeter", 1, 21));
 		}
 
 		[Fact]

@@ -68,7 +68,7 @@ namespace ValreNex.OpcImport.DA
 			{
 				result = ProgramResultCode.Success;
 				Subscription programSubscription = (Subscription) mSubscriptions[programID];					
-				programSubscription.Dispose();
+				programSubscription?.Dispose();
 				mSubscriptions.Remove(programID);
 			}
 
@@ -364,8 +364,7 @@ namespace ValreNex.OpcImport.DA
 
 			Subscription opcSubscription = null;
 			// Null or empty tags still succeed and store a null entry for the program. Later calls
-			// then treat the program as missing, except DestroyProgram, which would fail disposing
-			// it.
+			// then treat the program as missing, except DestroyProgram, which drops the entry.
 			if(tags != null && tags.Count != 0)
 			{
 				SubscriptionState opcSubscriptionState = new SubscriptionState();
@@ -388,13 +387,14 @@ namespace ValreNex.OpcImport.DA
 					}
 					catch
 					{
+						opcSubscription.Dispose();
 						result = ProgramResultCode.AssertGeneralFailure;
 					}
 				}
 			}
 			
 			// A duplicate program ID throws from Hashtable.Add here. On failure nothing is stored,
-			// and a subscription created before the failure is not kept.
+			// and a subscription whose items failed to be added is disposed.
 			if(result == ProgramResultCode.Success)
 			{
 				mSubscriptions.Add(programID, opcSubscription);

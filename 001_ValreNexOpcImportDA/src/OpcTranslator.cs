@@ -73,10 +73,10 @@ namespace ValreNex.OpcImport.DA
 		}
 
 		/// <summary>
-		/// The first site stored under a name is kept; a later one with the same name is silently
-		/// ignored.
+		/// The first site stored under a name is kept and returned; a later one with the same name
+		/// is dropped, so its caller goes on with the kept one.
 		/// </summary>
-		private void StoreSite(string name, XLSite site)
+		private XLSite StoreSite(string name, XLSite site)
 		{
 			lock (mSites.SyncRoot)
 			{
@@ -84,6 +84,7 @@ namespace ValreNex.OpcImport.DA
 				{
 					mSites.Add(name, site);
 				}
+				return (XLSite) mSites[name];
 			}
 		}
 
@@ -169,7 +170,7 @@ namespace ValreNex.OpcImport.DA
 					if(site == null)
 					{
 						site = new XLSite(siteName);
-						StoreSite(siteName, site);
+						site = StoreSite(siteName, site);
 					}
 
 					try
@@ -375,8 +376,8 @@ namespace ValreNex.OpcImport.DA
 				resultCode = ProgramResultCode.ErrorBadImplementation;
 			}
 
-			// The program ID is stored even when the site returns a failure code. If the site
-			// throws, the ID is not stored.
+			// The program ID is stored only when the site keeps the program, subscribed or
+			// suspended. If the site throws, the ID is not stored.
 			if(resultCode == ProgramResultCode.Success)
 			{
 				try
@@ -389,7 +390,10 @@ namespace ValreNex.OpcImport.DA
 					else
 					{
 						resultCode = site.CreateProgram(programData, programID, deviceName, priority, updateRateMS);
-						StoreProgramID(programID, siteName);
+						if (resultCode == ProgramResultCode.Success || resultCode == ProgramResultCode.InitializationNotComplete)
+						{
+							StoreProgramID(programID, siteName);
+						}
 					}
 				}
 				catch(Exception e)

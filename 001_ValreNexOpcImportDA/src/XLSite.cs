@@ -80,11 +80,17 @@ namespace ValreNex.OpcImport.DA
 		#endregion
 		#region Connection
 
+		/// <summary>
+		/// A site that another caller connected meanwhile keeps its client.
+		/// </summary>
 		public void Connect()
 		{
 			lock (this)
 			{
-				mOpcClient = new OpcClient (Map.GetUrl(mName)) ;
+				if (mOpcClient == null)
+				{
+					mOpcClient = new OpcClient (Map.GetUrl(mName)) ;
+				}
 			}
 		}
 
@@ -434,9 +440,19 @@ namespace ValreNex.OpcImport.DA
 
 		#endregion
 
+		/// <summary>
+		/// The server is gone, so ending its session may throw too; Disconnect has suspended the
+		/// programs and cleared the client all the same.
+		/// </summary>
 		private ProgramResultCode HandleBrokenConnection (System.Exception ex)
 		{
-			Disconnect (false) ;
+			try
+			{
+				Disconnect (false) ;
+			}
+			catch (System.Exception)
+			{
+			}
 			ProgramResultCode resultCode = ProgramResultCode.CommunicationError ;
 			ReportError ("Connection to OPC server is broken", mName, true, ex) ;
 			return resultCode ;
