@@ -25,6 +25,8 @@ namespace ValreNex.OpcImport.DA.Tests
 			Assert.Equal("PlantSite", Map.GetSiteName("Meter1"));
 			Assert.Equal(SystemFile("plant.tree"), Map.GetTreeFilename("Meter1"));
 			Assert.Equal("plant.xml", Map.GetDeviceMapFilename("Meter1"));
+			Assert.Null(Map.GetTreeFilename("BlankMeter"));
+			Assert.Null(Map.GetDeviceMapFilename("BlankMeter"));
 			Assert.Contains("NoSuchDevice", Assert.Throws<ApplicationException>(() => Map.GetSiteName("NoSuchDevice")).Message);
 			Assert.Contains("NoSuchSite", Assert.Throws<ApplicationException>(() => Map.GetUrl("NoSuchSite")).Message);
 		}
@@ -98,7 +100,9 @@ namespace ValreNex.OpcImport.DA.Tests
 			Hashtable points = new Hashtable();
 			points.Add(5, "Saved.kW");
 			points.Add(32, "Saved.V");
-			string saved = new DeviceMap(points).SaveAs("saved.xml", false);
+			DeviceMap memory = new DeviceMap(points);
+			Assert.True(memory.Contains(5));
+			string saved = memory.SaveAs("saved.xml", false);
 			Assert.Equal(DeviceMap.GetUserPath("saved.xml"), saved);
 			Assert.Equal(Path.Combine(Plant.sUserDir, "saved.xml"), saved);
 			Assert.Equal(SystemFile("saved.xml"), DeviceMap.GetSystemPath("saved.xml"));

@@ -32,9 +32,9 @@ namespace ValreNex.OpcImport.DA.Tests
 			"INSERT INTO Gate VALUES (1, 'opcda://localhost/Plant'), (2, 'opcda://otherhost/Plant'), (3, 'opcda://localhost/Gone'),"
 			+ " (4, 'opcda://localhost/Late'), (5, 'opcda://localhost/Old');"
 			+ "INSERT INTO Port VALUES (1, 'PlantSite', 1), (2, 'FarSite', 2), (3, 'GoneSite', 3), (4, 'LateSite', 4), (5, 'MovingSite', 5);"
-			+ "INSERT INTO DeviceType VALUES (1, 'Meter', 'plant.tree', 'plant.xml'), (2, 'Mover', 'plant.tree', 'moving.xml'), (3, 'Bare', '', 'plant.xml');"
+			+ "INSERT INTO DeviceType VALUES (1, 'Meter', 'plant.tree', 'plant.xml'), (2, 'Mover', 'plant.tree', 'moving.xml'), (3, 'Bare', '', 'plant.xml'), (4, 'Blank', NULL, NULL);"
 			+ "INSERT INTO Device VALUES ('Meter1', 'Meter.', 1, 1), ('Mover1', 'Meter.', 2, 1), ('FarMeter', 'Meter.', 1, 2),"
-			+ " ('GoneMeter', 'Meter.', 1, 3), ('LateMeter', 'Meter.', 1, 4), ('BareMeter', 'Meter.', 3, 1);";
+			+ " ('GoneMeter', 'Meter.', 1, 3), ('LateMeter', 'Meter.', 1, 4), ('BareMeter', 'Meter.', 3, 1), ('BlankMeter', 'Meter.', 4, 1);";
 
 		public const string cItems = "Meter.kW 12.5\nMeter.Bad 1 badDeviceFailure\nMeter.Unsure 7 uncertainEUExceeded\nMeter.Text on\n";
 

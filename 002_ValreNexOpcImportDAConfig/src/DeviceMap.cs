@@ -73,8 +73,8 @@ namespace ValreNex.OpcImport.DA.Config
 			DateTime now = DateTime.Now;	// Use consistent time reference in method
 
 			// The file time is read at most once in each 5-second period; calls in between use the
-			// loaded points.
-			if (IsTimeToCheckFile(now))
+			// loaded points. A map built in memory has no file to check.
+			if (mFilename != null && IsTimeToCheckFile(now))
 			{
 				if (IsFileTimeChanged())
 				{
@@ -300,10 +300,13 @@ namespace ValreNex.OpcImport.DA.Config
 		private void Reload()
 		{
 			// The points are cleared before the file is opened, so a failed reload leaves the map
-			// empty.
+			// empty. The file time is cleared until the reload ends, so a failed reload is tried
+			// again at the next check.
 			mPoints.Clear();
+			DateTime fileTime = mLastFileTime;
+			mLastFileTime = DateTime.MinValue;
 
-			XmlTextReader reader = new XmlTextReader(FullFilename);
+			using XmlTextReader reader = new XmlTextReader(FullFilename);
 			reader.DtdProcessing = DtdProcessing.Ignore;
 
 			while (reader.Read())
@@ -329,6 +332,7 @@ namespace ValreNex.OpcImport.DA.Config
 			}
 
 			reader.Close();
+			mLastFileTime = fileTime;
 		}
 
 		/// <summary>
@@ -392,7 +396,7 @@ namespace ValreNex.OpcImport.DA.Config
 		{
 			string fileFullName = fullName ? filename : Map.BuildFullName(filename, PathRoot.ForceIONUser);
 
-			XmlTextWriter writer = new XmlTextWriter(fileFullName, Encoding.UTF8);
+			using XmlTextWriter writer = new XmlTextWriter(fileFullName, Encoding.UTF8);
 			writer.Formatting = Formatting.Indented;
 
 			writer.WriteProcessingInstruction("xml", @"version=""1.0"" encoding=""UTF-8""");

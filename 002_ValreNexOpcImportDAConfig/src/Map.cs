@@ -124,17 +124,21 @@ namespace ValreNex.OpcImport.DA.Config
 			{
 				// There is one cached map for each device type; devices of the same type share it,
 				// along with its points and file times.
-				DeviceMap deviceMap = (DeviceMap)mDeviceMaps[deviceInfo.TypeID];
-				if (deviceMap == null)
+				DeviceMap deviceMap;
+				lock (mDeviceMaps.SyncRoot)
 				{
-					deviceMap = new DeviceMap(deviceInfo.TypeID, deviceInfo.MapFilename);
-					mDeviceMaps.Add(deviceInfo.TypeID, deviceMap);
-				}
-				else
-				{
-					// If the type's map file changes in the database, the cached map switches to
-					// it and reloads on next use.
-					deviceMap.UpdateFilename(deviceInfo.MapFilename);
+					deviceMap = (DeviceMap)mDeviceMaps[deviceInfo.TypeID];
+					if (deviceMap == null)
+					{
+						deviceMap = new DeviceMap(deviceInfo.TypeID, deviceInfo.MapFilename);
+						mDeviceMaps.Add(deviceInfo.TypeID, deviceMap);
+					}
+					else
+					{
+						// If the type's map file changes in the database, the cached map switches to
+						// it and reloads on next use.
+						deviceMap.UpdateFilename(deviceInfo.MapFilename);
+					}
 				}
 				deviceMapAndPrefix = new DeviceMapAndPrefix();
 				deviceMapAndPrefix.Map = deviceMap;

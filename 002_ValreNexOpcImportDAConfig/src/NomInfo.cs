@@ -329,7 +329,8 @@ namespace ValreNex.OpcImport.DA.Config
 				{
 					while (reader.Read())
 					{
-						this.UpdateDeviceType(reader.GetInt16(0), reader.GetString(1), reader.GetString(2), reader.GetString(3));
+						// A NULL tree or map file is read as null: the type has no such file.
+						this.UpdateDeviceType(reader.GetInt16(0), reader.GetString(1), reader.GetValue(2) as string, reader.GetValue(3) as string);
 					}
 				}
 			}
