@@ -67,7 +67,7 @@ namespace ValreNex.OpcImport.DA.Config
 		/// <summary>
 		/// Checks last change time on file & reloads if required.
 		/// </summary>
-		private void RefereshIfNeeded()
+		private void RefreshIfNeeded()
 		{
 			// One timestamp is taken so the check and the stored check time agree.
 			DateTime now = DateTime.Now;	// Use consistent time reference in method
@@ -137,7 +137,7 @@ namespace ValreNex.OpcImport.DA.Config
 		/// <returns>Returns true if the handle is in the Device Map.</returns>
 		public bool Contains(int handle)
 		{
-			RefereshIfNeeded();
+			RefreshIfNeeded();
 
 			return mPoints.Contains(handle);
 		}
@@ -150,7 +150,7 @@ namespace ValreNex.OpcImport.DA.Config
 			Hashtable addedTags = null;
 			Hashtable removedTags = null;
 
-			RefereshIfNeeded();
+			RefreshIfNeeded();
 
 			for (int i = 0; i < entries.Length; i++)
 			{
@@ -194,7 +194,7 @@ namespace ValreNex.OpcImport.DA.Config
 		public MapChange BuildAllAddChange(IMapEntry[] entries)
 		{
 			Hashtable addedTags = null;
-			RefereshIfNeeded();
+			RefreshIfNeeded();
 
 			for (int i = 0; i < entries.Length; i++)
 			{
@@ -259,7 +259,7 @@ namespace ValreNex.OpcImport.DA.Config
 		public bool ResolveTags(IMapEntry[] entries)
 		{
 			bool somethingMapped = false;
-			RefereshIfNeeded();
+			RefreshIfNeeded();
 
 			for (int i = 0; i < entries.Length; i++)
 			{
@@ -430,7 +430,7 @@ namespace ValreNex.OpcImport.DA.Config
 		private DateTime mLastFileTime = DateTime.MinValue;
 		private DateTime mLastTimeFileChecked = DateTime.MinValue;
 		/// <summary>
-		/// Sets the least time between file-time checks in RefereshIfNeeded.
+		/// Sets the least time between file-time checks in RefreshIfNeeded.
 		/// </summary>
 		private readonly TimeSpan mFileCheckMinPeriod = TimeSpan.FromSeconds(5);
 

@@ -99,7 +99,7 @@ namespace ValreNex.OpcImport.DA
 			return results;
 		}
 
-		private static FactoryModuleRegisterAdditionalData BuildDefaulFactoryModuleRegfisters()
+		private static FactoryModuleRegisterAdditionalData BuildDefaultFactoryModuleRegisters()
 		{
 			// It seems like the register handled by the translator does not return a good result for StatementBegin's module register
 			// because 0,0 might be a valid call we will set a null instead. this way upper layer will assume 0,0 as the default what we want
@@ -120,7 +120,7 @@ namespace ValreNex.OpcImport.DA
 			return data;
 		}
 
-		private static FactoryModuleRegisterAdditionalData sFactoryModuleRegisters = BuildDefaulFactoryModuleRegfisters();
+		private static FactoryModuleRegisterAdditionalData sFactoryModuleRegisters = BuildDefaultFactoryModuleRegisters();
 		private static int sMinFactoryModuleRegister = 4864;
 		private static int sMaxFactoryModuleRegister = 4989;
 		private static int sVerFactoryModuleRegister = 30510;

@@ -101,7 +101,7 @@ namespace ValreNex.OpcImport.DA
 				mTagsPrefix = Map.ResolveTags (mDeviceName, mStatements) ;
 			}
 
-			InitOpcTagIdexes() ;
+			InitOpcTagIndexes() ;
 			mTreeIndexes = this.PickUnmappedStatements (mStatements) ;
 			mTreeStatements = null ;
 		}
@@ -116,7 +116,7 @@ namespace ValreNex.OpcImport.DA
 			ValreNex.OpcImport.DA.Config.MapChange delta = Map.GetChanges (mDeviceName, TagsPrefix, mStatements) ;
 			if (delta != null)
 			{
-				InitOpcTagIdexes() ;
+				InitOpcTagIndexes() ;
 				mTreeIndexes = this.PickUnmappedStatements (mStatements) ;
 				mTreeStatements = null ;
 			}
@@ -129,7 +129,7 @@ namespace ValreNex.OpcImport.DA
 		/// several statements can read the same tag. Example: statements 0 and 3 both on "A" give
 		/// {"A": [0, 3]}.
 		/// </summary>
-		private void InitOpcTagIdexes ()
+		private void InitOpcTagIndexes ()
 		{
 			mTagIndexes = new Hashtable (mStatements.Length) ;
 			mAnyMapped = false ;
