@@ -125,13 +125,13 @@ namespace ValreNex.OpcImport.DA.Config
 				// There is one cached map for each device type; devices of the same type share it,
 				// along with its points and file times.
 				DeviceMap deviceMap;
-				lock (mDeviceMaps.SyncRoot)
+				lock (sDeviceMaps.SyncRoot)
 				{
-					deviceMap = (DeviceMap)mDeviceMaps[deviceInfo.TypeID];
+					deviceMap = (DeviceMap)sDeviceMaps[deviceInfo.TypeID];
 					if (deviceMap == null)
 					{
 						deviceMap = new DeviceMap(deviceInfo.TypeID, deviceInfo.MapFilename);
-						mDeviceMaps.Add(deviceInfo.TypeID, deviceMap);
+						sDeviceMaps.Add(deviceInfo.TypeID, deviceMap);
 					}
 					else
 					{
@@ -340,7 +340,7 @@ namespace ValreNex.OpcImport.DA.Config
 		/// <summary>
 		/// Cache of device maps.
 		/// </summary>
-		private static Hashtable mDeviceMaps = new Hashtable();
+		private static Hashtable sDeviceMaps = new Hashtable();
 
 		private class DeviceMapAndPrefix
 		{

@@ -18,7 +18,7 @@ namespace ValreNex.OpcImport.DA.Config
 				{
 					// Double-checked lock. If the COM lookup fails, the string stays null and is
 					// tried again on the next read.
-					lock (mGuard)
+					lock (sGuard)
 					{
 						if (mNomConnectionString == null)
 						{
@@ -62,9 +62,9 @@ namespace ValreNex.OpcImport.DA.Config
 		{
 			DeviceInfo result = new DeviceInfo();
 
-			// mGuard is static and guards every cache and request list, so all lookups share one
+			// sGuard is static and guards every cache and request list, so all lookups share one
 			// lock.
-			lock (mGuard)
+			lock (sGuard)
 			{
 				try
 				{
@@ -155,7 +155,7 @@ namespace ValreNex.OpcImport.DA.Config
 		public string GetSiteUrl(string siteName)
 		{
 			string result = null;
-			lock (mGuard)
+			lock (sGuard)
 			{
 				try
 				{
@@ -459,7 +459,7 @@ namespace ValreNex.OpcImport.DA.Config
 		/// </summary>
 		private static NomInfo sNomInfo = new NomInfo();
 
-		private static object mGuard = new object();
+		private static object sGuard = new object();
 
 		#endregion
 	}
