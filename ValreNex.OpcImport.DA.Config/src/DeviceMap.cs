@@ -162,7 +162,6 @@ namespace ValreNex.OpcImport.DA.Config
 					{
 						// The new tag is recorded under added and the entry's previous tag under
 						// removed, each with this entry's index.
-						string oldTag = newTag;
 						string oldEntryTag = entries[i].Tag;
 
 						entries[i].Tag = newTag;
@@ -170,7 +169,7 @@ namespace ValreNex.OpcImport.DA.Config
 						// change.
 						entries[i].Mapped = ((newTag != null) && (newTag.Length > 0));
 
-						UpdateDiff(ref addedTags, oldTag, i);
+						UpdateDiff(ref addedTags, newTag, i);
 						UpdateDiff(ref removedTags, oldEntryTag, i);
 					}
 				}
@@ -205,12 +204,10 @@ namespace ValreNex.OpcImport.DA.Config
 					// is marked unmapped.
 					if (newTag != null)
 					{
-						string oldTag = newTag;
-
 						entries[i].Tag = newTag;
 						entries[i].Mapped = ((newTag != null) && (newTag.Length > 0));
 
-						UpdateDiff(ref addedTags, oldTag, i);
+						UpdateDiff(ref addedTags, newTag, i);
 					}
 				}
 			}
@@ -311,9 +308,6 @@ namespace ValreNex.OpcImport.DA.Config
 
 			while (reader.Read())
 			{
-				// get the Name property
-				string name = reader.Name;
-
 				// check if the current node is an element
 				if (reader.NodeType == XmlNodeType.Element && reader.Name == cMapInfoElementName)
 				{

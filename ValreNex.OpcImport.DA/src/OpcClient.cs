@@ -107,7 +107,6 @@ namespace ValreNex.OpcImport.DA
 
 			URL serverUrl = new URL(url);
 			mOpcServer = new Server(new Factory(), serverUrl);
-			string path = mOpcServer.Name + ".config";
 
 			NetworkCredential credentials = null;
 			WebProxy proxy = null;

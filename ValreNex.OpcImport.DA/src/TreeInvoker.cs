@@ -67,12 +67,6 @@ namespace ValreNex.OpcImport.DA
 				throw new ApplicationException("Call to COM translator object failed. (" +  e.Message + ")");
 			}
 
-			byte [] resultBytes = null;
-			if (dataOut != null)
-			{
-				resultBytes = dataOut;
-			}
-
 			switch(result)
 			{
 				case XLTreeSuccessCode.XL_COM_TREE_NOT_INIT:
@@ -80,9 +74,9 @@ namespace ValreNex.OpcImport.DA
 				case XLTreeSuccessCode.XL_COM_TREE_FAIL:
 					throw new ApplicationException("Unspecified error." );
 				case XLTreeSuccessCode.XL_COM_TREE_OK: // 0
-					if(resultBytes != null && resultBytes.Length != 0)
+					if(dataOut != null && dataOut.Length != 0)
 					{
-						MemoryStream resultStream = new MemoryStream(resultBytes);
+						MemoryStream resultStream = new MemoryStream(dataOut);
 						object resultParameter = Parser.ParseProgramData(resultStream);
 						// The result is cast to IList for normalization, so a collection that is
 						// not also an IList throws here.
