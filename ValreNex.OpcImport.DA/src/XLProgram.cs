@@ -3,6 +3,7 @@ using System.Diagnostics ;
 using System.Collections ;
 using Opc;
 using Opc.Da;
+using ValreNex.ION.IONDefinitions ;
 using ValreNex.ION.Parsing ;
 using ValreNex.ION.Types ;
 using ValreNex.OpcImport.DA.Config ;
@@ -23,7 +24,7 @@ namespace ValreNex.OpcImport.DA
 		/// </summary>
 		private class OpcStatement : IMapEntry
 		{
-			public ValreNex.ION.Types.Statement IONStatement;
+			public Statement IONStatement;
 
 			public string Tag { get { return mTag ; } set { mTag = value ; } }
 			private string mTag ;
@@ -37,7 +38,7 @@ namespace ValreNex.OpcImport.DA
 
 			public object Result ;
 
-			public OpcStatement (ValreNex.ION.Types.Statement statement)
+			public OpcStatement (Statement statement)
 			{
 				IONStatement = statement ;
 			}
@@ -111,9 +112,9 @@ namespace ValreNex.OpcImport.DA
 		/// The tag and tree indexes are rebuilt only when the map reports a change. A null delta
 		/// means nothing changed.
 		/// </summary>
-		internal ValreNex.OpcImport.DA.Config.MapChange CheckChanges ()
+		internal MapChange CheckChanges ()
 		{
-			ValreNex.OpcImport.DA.Config.MapChange delta = Map.GetChanges (mDeviceName, TagsPrefix, mStatements) ;
+			MapChange delta = Map.GetChanges (mDeviceName, TagsPrefix, mStatements) ;
 			if (delta != null)
 			{
 				InitOpcTagIndexes() ;
@@ -173,9 +174,9 @@ namespace ValreNex.OpcImport.DA
 			else if (itemValueResult.QualitySpecified && !itemValueResult.Quality.IsGood())
 			{
 				IONExceptionType ex = OpcClient.GetIONException (itemValueResult.Quality) ;
-				// With cause 3 the server's value is kept inside the exception, so the caller
+				// With DataUncertain the server's value is kept inside the exception, so the caller
 				// still receives it.
-				if (ex.Cause == 3 && itemValueResult.Value != null)
+				if (ex.Cause == (int)ExceptionCode.DataUncertain && itemValueResult.Value != null)
 				{
 					returnedValue = new IONExceptionType (ex.Cause, itemValueResult.Value, ex.ReasonRaw) ;
 				}
@@ -306,7 +307,7 @@ namespace ValreNex.OpcImport.DA
 		{
 			for (int i = 0 ; i < mStatements.Length ; ++i)
 			{
-				if (!(mStatements[i].Result is ValreNex.ION.Types.IONExceptionType))
+				if (!(mStatements[i].Result is IONExceptionType))
 				{
 					mStatements[i].Result = null ;
 				}

@@ -148,7 +148,7 @@ namespace ValreNex.OpcImport.DA
 
 		public ProgramResultCode DestroyProgram (int programID)
 		{
-			ProgramResultCode resultCode = 0;
+			ProgramResultCode resultCode = ProgramResultCode.Succeeded;
 			lock (this)
 			{
 				if (this.mOpcClient != null)
