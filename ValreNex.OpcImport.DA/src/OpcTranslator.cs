@@ -146,7 +146,7 @@ namespace ValreNex.OpcImport.DA
 
 		#endregion InternalStuff
 
-		#region IOPCTranslator 
+		#region ISubscriptionTranslator
 		public ConnectionResultCode Connect(string siteName)
 		{
 			ConnectionResultCode result = ConnectionResultCode.Success;
@@ -358,7 +358,7 @@ namespace ValreNex.OpcImport.DA
 		}
 
 		public ProgramResultCode CreateProgram(int inLength, byte [] programData, int programID, 
-			string deviceName, /* ProgramPriority */ ProgramPriority priority, 
+			string deviceName, ProgramPriority priority, 
 			int updateRateMS)
 		{
 			ProgramResultCode resultCode = ProgramResultCode.Success;
@@ -451,6 +451,6 @@ namespace ValreNex.OpcImport.DA
 			return resultCode;
 		}
 
-		#endregion IOPCTranslator 
+		#endregion ISubscriptionTranslator
 	}
 }
